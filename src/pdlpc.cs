@@ -74,12 +74,12 @@ namespace Britetec.Pdlib
 			// The native list is an array of string pointers ending with a null entry. It is
 			// counted first so the result array can be sized exactly. A list with only the
 			// terminator gives an empty array, and a null list gives null.
-			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += 4)
+			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += IntPtr.Size)
 				cnt++;
 
 			string[] list = new string[cnt];
 			int i  = 0;
-			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += 4)
+			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += IntPtr.Size)
 			{
 				list[i] = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(p));
 				i++;
@@ -96,12 +96,12 @@ namespace Britetec.Pdlib
 
 			int cnt = 0;
 
-			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += 4)
+			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += IntPtr.Size)
 				cnt++;
 
 			string[] list = new string[cnt];
 			int i  = 0;
-			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += 4)
+			for (IntPtr p = ptr; Marshal.ReadIntPtr(p) != IntPtr.Zero; p += IntPtr.Size)
 			{
 				list[i] = Marshal.PtrToStringAnsi(Marshal.ReadIntPtr(p));
 				i++;
