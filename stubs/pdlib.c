@@ -39,13 +39,10 @@ char **pd_getModelList(const char *path)
 	dir = opendir(path);
 	if (dir == NULL)
 		return NULL;
-	if (files != NULL)
-	{
-		for (n = 0; files[n] != NULL; n++)
-			free(files[n]);
-		n = 0;
-	}
+	for (n = 0; files != NULL && files[n] != NULL; n++)
+		free(files[n]);
 	files = realloc(files, sizeof(char *));
+	n = 0;
 	while ((e = readdir(dir)) != NULL)
 	{
 		if (strcmp(e->d_name, ".") == 0 || strcmp(e->d_name, "..") == 0)
