@@ -165,6 +165,13 @@ namespace Britetec.Pdlib
 				throw new InvalidOperationException();
 		}
 
+		// Releases the native driver once the instance is collected.
+		~Driver()
+		{
+			if (handle != IntPtr.Zero)
+				pd_releaseDriver(handle);
+		}
+
 		public XmlNode Capabilities
 		{
 			get
@@ -179,6 +186,7 @@ namespace Britetec.Pdlib
 				XmlDocument doc = new XmlDocument();
 				XmlNode root = doc.CreateElement("root");
 				string text = Marshal.PtrToStringAnsi(ptr);
+				GC.KeepAlive(this);
 				root.InnerXml = text;
 				// The text is parsed as inner XML of a temporary root so it can be read as a
 				// fragment. The first top-level node is cached, so later reads skip the native
@@ -194,18 +202,23 @@ namespace Britetec.Pdlib
 			// Any nonzero status from the driver is reported as an out-of-range argument.
 			if (Driver.pd_execute(handle, (int)tag, value) != 0)
 				throw new ArgumentOutOfRangeException();
+			GC.KeepAlive(this);
 		}
 		public void MovePtz(int pan, int tilt, int zoom)
 		{
 			if (Driver.pd_movePtz(handle, pan, tilt, zoom) != 0)
 				throw new ArgumentOutOfRangeException();
+			GC.KeepAlive(this);
 		}
 		public Image GetIcon(int index)
 		{
 			int len = 0;
 			IntPtr ptr = Driver.pd_getIcon(handle, index, ref len);
+			if (ptr == IntPtr.Zero || len == 0)
+				throw new ArgumentOutOfRangeException();
 			byte [] buf = new byte[len];
 			Marshal.Copy(ptr, buf, 0, len);
+			GC.KeepAlive(this);
 			// The stream is not disposed, because a Bitmap reads from its source stream for as
 			// long as it exists.
 			MemoryStream stream = new MemoryStream(buf);
@@ -215,6 +228,7 @@ namespace Britetec.Pdlib
 		public void HandleEvent(string name, string value)
 		{
 			Driver.pd_handleEvent(handle, name, value);
+			GC.KeepAlive(this);
 		}	
 	}
 	

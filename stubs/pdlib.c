@@ -83,6 +83,11 @@ driver *pd_loadDriver(int cbData, const char *model, const char *config, tx_fn t
 	return d;
 }
 
+void pd_releaseDriver(driver *d)
+{
+	free(d);
+}
+
 const char *pd_getCapabilities(driver *d)
 {
 	return d->caps;
