@@ -200,20 +200,20 @@ namespace Britetec.Pdlib
 		public void Execute(Tag tag, int value)
 		{
 			// Any nonzero status from the driver is reported as an out-of-range argument.
-			if (Driver.pd_execute(handle, (int)tag, value) != 0)
+			if (pd_execute(handle, (int)tag, value) != 0)
 				throw new ArgumentOutOfRangeException();
 			GC.KeepAlive(this);
 		}
 		public void MovePtz(int pan, int tilt, int zoom)
 		{
-			if (Driver.pd_movePtz(handle, pan, tilt, zoom) != 0)
+			if (pd_movePtz(handle, pan, tilt, zoom) != 0)
 				throw new ArgumentOutOfRangeException();
 			GC.KeepAlive(this);
 		}
 		public Image GetIcon(int index)
 		{
 			int len = 0;
-			IntPtr ptr = Driver.pd_getIcon(handle, index, ref len);
+			IntPtr ptr = pd_getIcon(handle, index, ref len);
 			if (ptr == IntPtr.Zero || len == 0)
 				throw new ArgumentOutOfRangeException();
 			byte [] buf = new byte[len];
@@ -227,7 +227,7 @@ namespace Britetec.Pdlib
 			
 		public void HandleEvent(string name, string value)
 		{
-			Driver.pd_handleEvent(handle, name, value);
+			pd_handleEvent(handle, name, value);
 			GC.KeepAlive(this);
 		}	
 	}
